@@ -38,7 +38,7 @@ namespace Sitecore.Data
         public override string ToString() => guid.ToString("B").ToUpperInvariant();
     }
 
-    /// Holds the host's own items, then those of the program's Items/{name}.xml, if there is one.
+    // Holds the host's own items, then those of the program's Items/{name}.xml, if there is one.
     public class Database
     {
         private static readonly Dictionary<string, ID> TemplateIds = new Dictionary<string, ID>(StringComparer.OrdinalIgnoreCase);
@@ -60,7 +60,7 @@ namespace Sitecore.Data
             }
         }
 
-        /// By a full path, an {ID}, or a path whose segments are names or IDs.
+        // By a full path, an {ID}, or a path whose segments are names or IDs.
         public Item GetItem(string path)
         {
             if (path.StartsWith("{"))
@@ -183,7 +183,7 @@ namespace Sitecore.Data.Items
         public bool CanWrite() => Context.IsLoggedIn;
     }
 
-    /// The stand-in's fields take values at any time; editing marks nothing.
+    // The stand-in's fields take values at any time; editing marks nothing.
     public class ItemEditing
     {
         public void BeginEdit()
@@ -210,7 +210,7 @@ namespace Sitecore.Data.Items
         public static explicit operator TemplateItem(Item item) => item == null ? null : new TemplateItem(item.ID, item.Name);
     }
 
-    /// A media item keeps its bytes in the field Blob, or, when file based, in the file that File Path names.
+    // A media item keeps its bytes in the field Blob, or, when file based, in the file that File Path names.
     public class MediaItem
     {
         private readonly Item item;
@@ -264,7 +264,7 @@ namespace Sitecore.Data.Fields
         internal string Name { get; }
     }
 
-    /// Keeps the referenced media item's ID as the field's value.
+    // Keeps the referenced media item's ID as the field's value.
     public class ImageField
     {
         private readonly Field field;
@@ -297,7 +297,7 @@ namespace Sitecore.Globalization
         public string Name { get; }
     }
 
-    /// The stand-in's fields have no language versions, so there is nothing to switch.
+    // The stand-in's fields have no language versions, so there is nothing to switch.
     public sealed class LanguageSwitcher : IDisposable
     {
         public LanguageSwitcher(Language language)
@@ -334,7 +334,7 @@ namespace Sitecore.Resources.Media
 
     public class MediaCreator
     {
-        /// Destination is the parent's path and the new item's name; without KeepExisting an item of that name is reused.
+        // Destination is the parent's path and the new item's name; without KeepExisting an item of that name is reused.
         public Item CreateFromFile(string filePath, MediaCreatorOptions options)
         {
             var slash = options.Destination.LastIndexOf('/');

@@ -19,8 +19,8 @@ namespace Sitecore
         public static bool IsLoggedIn => User.IsAuthenticated;
     }
 
-    /// The licence check: no module is licensed here, so it always refuses. It stands in Sitecore, not in
-    /// Sitecore.SecurityModel.License, so that the service's License is not taken for System.ComponentModel.License.
+    // The licence check: no module is licensed here, so it always refuses. It stands in Sitecore, not in
+    // Sitecore.SecurityModel.License, so that the service's License is not taken for System.ComponentModel.License.
     public static class License
     {
         public static bool HasModule(string name) => false;
@@ -57,7 +57,7 @@ namespace Sitecore.Configuration
         }
     }
 
-    /// Read from the running program's config file (appSettings), with plain defaults.
+    // Read from the running program's config file (appSettings), with plain defaults.
     public static class Settings
     {
         public static string ItemNameValidation => Get("ItemNameValidation", @"^\w[\w\s\-]*$");
@@ -101,7 +101,7 @@ namespace Sitecore.IO
 {
     using Sitecore.Configuration;
 
-    /// Virtual paths ("/temp") lie under the site root: the setting SiteRoot, else the program's folder.
+    // Virtual paths ("/temp") lie under the site root: the setting SiteRoot, else the program's folder.
     public static class FileUtil
     {
         public static string MapPath(string path)
@@ -168,7 +168,7 @@ namespace Sitecore.Security.Accounts
 
         public static User Create(string userName, string password) => Accounts[userName] = new User(userName, password);
 
-        /// The account of that full name or local name, else null.
+        // The account of that full name or local name, else null.
         internal static User Find(string userName) => Accounts.Values.FirstOrDefault(user =>
             user.name.Equals(userName, StringComparison.OrdinalIgnoreCase) || user.LocalName.Equals(userName, StringComparison.OrdinalIgnoreCase));
 
@@ -210,7 +210,7 @@ namespace Sitecore.Security.Authentication
 
 namespace Sitecore.SecurityModel
 {
-    /// The stand-in checks no rights while this is open, so there is nothing to lift.
+    // The stand-in guards no field writes, so there is nothing for this to lift.
     public sealed class SecurityDisabler : IDisposable
     {
         public void Dispose()
@@ -230,7 +230,7 @@ namespace Sitecore.SecurityModel.License
 
 namespace Sitecore.StringExtensions
 {
-    /// Imported by the service; nothing in it is called.
+    // Imported by the service; nothing in it is called.
     public static class StringExtensions
     {
     }

@@ -30,8 +30,8 @@ namespace Sitecore.PrintStudio.Configuration.Installer
 {
     public static class InstallUtils
     {
-        /// Each phrase of each *.xml file, <phrases language="de-DE"><phrase key="Upload">Hochladen</phrase></phrases>,
-        /// becomes or updates /sitecore/system/Dictionary/{key} in core, in the field named after the language.
+        // Each phrase of each *.xml file, <phrases language="de-DE"><phrase key="Upload">Hochladen</phrase></phrases>,
+        // becomes or updates /sitecore/system/Dictionary/{key} in core, in the field named after the language.
         public static void InstallTranslations(string folder)
         {
             folder = folder.Replace('\\', Path.DirectorySeparatorChar);

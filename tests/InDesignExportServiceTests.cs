@@ -150,7 +150,7 @@ public class InDesignExportServiceTests
 
     private static string Uploaded(string fileName) => FileUtil.MapPath("/temp/FileUpload/" + fileName);
 
-    /// Runs the action in a new application domain whose config file holds the given appSettings.
+    // Runs the action in a new application domain whose config file holds the given appSettings.
     private static void WithSettings(string appSettings, CrossAppDomainDelegate action)
     {
         var config = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "settings.config");
