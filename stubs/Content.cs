@@ -262,6 +262,12 @@ namespace Sitecore.Data.Fields
         internal Item Item { get; }
 
         internal string Name { get; }
+
+        internal string Value
+        {
+            get => Item[Name];
+            set => Item[Name] = value;
+        }
     }
 
     // Keeps the referenced media item's ID as the field's value.
@@ -274,11 +280,11 @@ namespace Sitecore.Data.Fields
             this.field = field;
         }
 
-        public Item MediaItem => field.Item[field.Name] == string.Empty ? null : field.Item.Database.GetItem(field.Item[field.Name]);
+        public Item MediaItem => field.Value == string.Empty ? null : field.Item.Database.GetItem(field.Value);
 
         public ID MediaID
         {
-            set => field.Item[field.Name] = value.ToString();
+            set => field.Value = value.ToString();
         }
 
         public static explicit operator ImageField(Field field) => field == null ? null : new ImageField(field);

@@ -22,9 +22,10 @@ public class InDesignExportServiceTests
     {
         User.Create(@"sitecore\" + UserName, "secret");
         Assert.True(AuthenticationManager.Login(@"sitecore\" + UserName, "secret"));
-        if (Directory.Exists(FileUtil.MapPath("/temp/FileUpload")))
+        var uploadFolder = Uploaded(string.Empty);
+        if (Directory.Exists(uploadFolder))
         {
-            Directory.Delete(FileUtil.MapPath("/temp/FileUpload"), true);
+            Directory.Delete(uploadFolder, true);
         }
     }
 
