@@ -147,6 +147,7 @@ namespace Sitecore.RenditionBuilder.Services
             finally
             {
                 CleanupUpload(zipFileName);
+                CleanupUpload(previewFileName);
             }
 
             return returnVal;
@@ -407,7 +408,7 @@ namespace Sitecore.RenditionBuilder.Services
 
                 foreach (var file in files)
                 {
-                    if (File.Exists(file))
+                    if (File.Exists(file) && Path.GetFileNameWithoutExtension(file).Equals(Path.GetFileNameWithoutExtension(fileName), StringComparison.OrdinalIgnoreCase))
                     {
                         File.Delete(file);
                     }

@@ -56,7 +56,7 @@ namespace Sitecore.RenditionBuilder.Services
         private static string FormatIconString(Item currentItem)
         {
             string iconStr = string.Empty;
-            if (currentItem.Template.Name.Contains("folder"))
+            if (currentItem.Template.Name.ToLower().Contains("folder"))
             {
                 iconStr = "applications/16x16/folder.png";
             }

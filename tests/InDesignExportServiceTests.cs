@@ -62,10 +62,10 @@ public class InDesignExportServiceTests
     public void CancelUploadRemovesTheFileAndItsNameAlikes()
     {
         service.UploadChunk("cancel.zip", new byte[] { 1 }, 0, UserName);
-        service.UploadChunk("cancel-preview.png", new byte[] { 2 }, 0, UserName);
+        service.UploadChunk("cancel.png", new byte[] { 2 }, 0, UserName);
         service.CancelUpload("cancel.zip", UserName);
         Assert.False(File.Exists(Uploaded("cancel.zip")));
-        Assert.False(File.Exists(Uploaded("cancel-preview.png")));
+        Assert.False(File.Exists(Uploaded("cancel.png")));
     }
 
     [Fact]
