@@ -96,7 +96,7 @@ namespace Sitecore.RenditionBuilder.Services
                                         Database = db,
                                         IncludeExtensionInItemName = false
                                     };
-                                    destinationItem = (Item)MediaManager.Creator.CreateFromFile(GetUploadedFilePath(zipFileName), mediaCreatorOptions);
+                                    destinationItem = MediaManager.Creator.CreateFromFile(GetUploadedFilePath(zipFileName), mediaCreatorOptions);
                                     if (destinationItem == null)
                                     {
                                         Log.Error("InDesign ExportService : Create export item failed", this);
@@ -304,7 +304,7 @@ namespace Sitecore.RenditionBuilder.Services
                         var languages = LanguageManager.GetLanguages(exportItem.Database);
                         using (new LanguageSwitcher(languages[itemData.LanguageIndex]))
                         {
-                            mediaItem = (Item)MediaManager.Creator.CreateFromFile(previewFilePath, mediaCreatorOptions);
+                            mediaItem = MediaManager.Creator.CreateFromFile(previewFilePath, mediaCreatorOptions);
                             if (mediaItem != null)
                             {
                                 Log.Info($"InDesign ExportService : Preview item {mediaItem.Paths.FullPath} created", typeof(InDesignExportService));
