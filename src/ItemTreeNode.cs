@@ -68,7 +68,7 @@ namespace Sitecore.RenditionBuilder.Services
             List<string> childrenIds = new List<string>();
             foreach (Item i in currentItem.Children)
             {
-                if  (i.TemplateName.ToLower().Contains("folder") || i.TemplateID == ID.Parse("{51A5C3F4-D95A-4A79-B6D7-CF7327834485}"))
+                if  (i.TemplateName.ToLower().Contains("folder") || i.TemplateID == ID.Parse(InDesignExportService.PackageTemplateId))
                 {
                     if (i[FieldIDs.Hidden] != "1")
                     {
