@@ -241,8 +241,8 @@ namespace Sitecore.RenditionBuilder.Services
             }
 
             var uploadedFile = GetUploadedFilePath(fileName);
-            var fileExists = new FileInfo(uploadedFile);
-            if (fileExists.Exists && fileExists.Length != currentPosition)
+            var uploadedFileInfo = new FileInfo(uploadedFile);
+            if (uploadedFileInfo.Exists && uploadedFileInfo.Length != currentPosition)
             {
                 Log.Error("InDesign ExportService : UploadChunk file length is different from current upload position.", this);
                 throw new ArgumentException("File length is different from current upload position.");
@@ -311,10 +311,10 @@ namespace Sitecore.RenditionBuilder.Services
 
                                 exportItem.Editing.BeginEdit();
 
-                                ImageField pf = ((ImageField)exportItem.Fields["Preview"]);
-                                if (pf != null)
+                                ImageField previewField = (ImageField)exportItem.Fields["Preview"];
+                                if (previewField != null)
                                 {
-                                    pf.MediaID = mediaItem.ID;
+                                    previewField.MediaID = mediaItem.ID;
                                 }
                                 exportItem.Editing.EndEdit();
                             }
