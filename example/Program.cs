@@ -31,7 +31,6 @@ public static class Program
 
         var settings = service.GetSettings(UserName);
         Console.WriteLine($"GetSettings: MaxRequestLength {settings.MaxRequestLength}, MaxFileSize {settings.MaxFileSize}, ItemNameValidation {settings.ItemNameValidation}, MaxItemNameLength {settings.MaxItemNameLength}");
-        // the preview is uploaded under the package's name
         var destination = args.Length > 2 ? args[2] : "/sitecore/media library";
         var data = new PackageItemData { ItemName = Path.GetFileNameWithoutExtension(args[0]), DestinationPath = destination, PageWidth = 595, PageHeight = 842, StartPage = "1", ResourceFolder = "Links" };
         var preview = data.ItemName + "-preview" + Path.GetExtension(args[1]);
